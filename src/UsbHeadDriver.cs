@@ -221,7 +221,7 @@ namespace Keysight.IINA.mmWave
 
             lock (rrhLock)
             {
-                platform.InstrumentServices.GetRhController(0).SetTxMode(RhTxMode.Envelope);
+                platform.InstrumentServices.GetRhController(headIndex).SetTxMode(RhTxMode.Envelope);
                 platform.UpdateRhGain(config, rxInputLevel + papr, result, UseTemperatureCompensation);
                 platform.InstrumentServices.GetRhController(headIndex).SetAtten(result.HwSettings);
 
