@@ -1,6 +1,7 @@
 // Stand-in for the E7760x platform libraries (ObtPhysics) and the USB remote heads they drive, which these
 // machines lack. Each RHSession simulates one head as a map of named latches (registers); the platform's
 // compensators follow a plain frequency plan. Only the members that UsbHeadDriver calls.
+using Agilent.ObtPhysics.PimInterfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -176,8 +177,6 @@ namespace Keysight.ObtPhysics.NG.Core.IO
 
 namespace Keysight.ObtPhysics.NG.E7760x
 {
-    using Agilent.ObtPhysics.PimInterfaces;
-
     public static class HwSystemConfig
     {
         public static int MAX_RH;
