@@ -28,7 +28,7 @@ namespace Keysight.IINA.mmWave
 
         public UsbHeadDriver()
         {
-            sessions = InititalizeSessions();
+            sessions = InitializeSessions();
             Keysight.ObtPhysics.NG.E7760x.InstrumentServices.RegisterRhSessions(sessions);
             HwSystemConfig.MAX_RH = sessions.Length;
             List<string> errors = new List<string>();
@@ -281,7 +281,7 @@ namespace Keysight.IINA.mmWave
         }
 
 
-        private static RHSession[] InititalizeSessions()
+        private static RHSession[] InitializeSessions()
         {
             int[] numbers;
             string[] connections = GetPorts(out numbers);
