@@ -101,7 +101,7 @@ namespace Keysight.IINA.mmWave
                 retval += latch.Value;
             }
 
-            retval = Convert.ToDouble(retval / 3.0) / 1000.0;
+            retval = retval / 3.0 / 1000.0;
             return retval;
         }
 
