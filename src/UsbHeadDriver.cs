@@ -38,10 +38,9 @@ namespace Keysight.IINA.mmWave
             platform.BuildHardwarePlatform(string.Empty, errors,
                                            System.Diagnostics.SourceLevels.Information, fileArray, "");
             DiagnosticsSupport = new ServerDebugSupport(platform);
-            string[] messages = errors.ToArray();
             for (int i = 0; i < errors.Count; i++)
-                System.Console.WriteLine(messages[i]);
-            if (!ignoreConstructionErrors && messages.Length > 0) throw new Exception("Errors Detected Building Platform.  See Console Output");
+                System.Console.WriteLine(errors[i]);
+            if (!ignoreConstructionErrors && errors.Count > 0) throw new Exception("Errors Detected Building Platform.  See Console Output");
             UseTemperatureCompensation = true;
 
             IsM1740A = sessions[0].hwId == 233u;
