@@ -137,8 +137,8 @@ namespace Keysight.IINA.mmWave
         public void SetInternalLoopbackPath(int headIndex, bool loopback)
         {
             IRhController rh = platform.InstrumentServices.GetRhController(headIndex);
-            RhController_M1740A_Base rh01 = rh as RhController_M1740A_Base;
-            rh01?.SetLoopbackModeForced(loopback);
+            RhController_M1740A_Base m1740aRh = rh as RhController_M1740A_Base;
+            m1740aRh?.SetLoopbackModeForced(loopback);
         }
 
         public void PowerOff()
