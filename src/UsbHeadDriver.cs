@@ -290,12 +290,12 @@ namespace Keysight.IINA.mmWave
             {
                 int number = numbers[i];
                 Console.WriteLine($"Opening USB Port: {number} as HeadIndex: {i}");
-                int trys = 5;
+                int tries = 5;
                 while (true)
                 {
                     try
                     {
-                        --trys;
+                        --tries;
                         sessions.Add(Initialize(i, number));
                         break;
                     }
@@ -303,7 +303,7 @@ namespace Keysight.IINA.mmWave
                     {
                         Console.WriteLine(ex.ToString());
                         Task.Delay(5000).Wait();
-                        if (trys <= 0) throw;
+                        if (tries <= 0) throw;
                     }
                 }
             }
@@ -320,10 +320,10 @@ namespace Keysight.IINA.mmWave
             List<int> numbers = new List<int>();
             // \\\\.\\COM4
             Regex regex = new Regex(@"(COM)(\d+)");
-            int trys = 5;
+            int tries = 5;
             do
             {
-                --trys; //up to 5 attempts, 5 seconds apart
+                --tries; //up to 5 attempts, 5 seconds apart
                 foreach (ManagementObject oManagementObject in oSearcher.Get())
                 {
                     string deviceId = oManagementObject["PNPDeviceID"].ToString();
@@ -346,7 +346,7 @@ namespace Keysight.IINA.mmWave
                     return connections.ToArray();
                 }
                 Task.Delay(5000).Wait();
-            } while (trys > 0);
+            } while (tries > 0);
             throw new Exception("No heads connected");
         }
 
